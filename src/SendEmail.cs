@@ -25,7 +25,7 @@ namespace CYVATRA.SendEmailApplication
                 String[] SingleAttachment = StringToArray(arrAttachments);
 
 
-                MailMessage msg = new MailMessage();
+                using MailMessage msg = new MailMessage();
                 // The trimmed sender address is also used as its display name.
                 msg.From = new MailAddress(strFrom.Trim(), strFrom.Trim());
 
@@ -119,7 +119,7 @@ namespace CYVATRA.SendEmailApplication
                 msg.AlternateViews.Add(plainTextView);
 
 
-                SmtpClient smtp = new SmtpClient(inSMTPServer, inPort);
+                using SmtpClient smtp = new SmtpClient(inSMTPServer, inPort);
                 smtp.EnableSsl = inSSL;
 
                 // With authentication, the given username and password replace the process's
