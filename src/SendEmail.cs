@@ -127,9 +127,8 @@ namespace CYVATRA.SendEmailApplication
                 // are offered instead.
                 if (inRequireAuth)
                 {
-                    NetworkCredential myNetworkCredential = new NetworkCredential(inSMTPUsername, inPassword);
                     smtp.UseDefaultCredentials = false;
-                    smtp.Credentials = myNetworkCredential;
+                    smtp.Credentials = new NetworkCredential(inSMTPUsername, inPassword);
                 }
                 else
                 {
