@@ -108,15 +108,15 @@ namespace CYVATRA.SendEmailApplication
                 // The body is sent only as a single alternate view. When IsHtml is set, this
                 // text/plain view is replaced, not supplemented, so an HTML message carries no
                 // plain-text part.
-                AlternateView plainTextView = AlternateView.CreateAlternateViewFromString(body, new System.Net.Mime.ContentType("text/plain"));
+                AlternateView bodyView = AlternateView.CreateAlternateViewFromString(body, new System.Net.Mime.ContentType("text/plain"));
 
                 if (IsHtml)
                 {
-                    plainTextView = AlternateView.CreateAlternateViewFromString(body, new System.Net.Mime.ContentType("text/html"));
+                    bodyView = AlternateView.CreateAlternateViewFromString(body, new System.Net.Mime.ContentType("text/html"));
                     msg.IsBodyHtml = true;
                 }
 
-                msg.AlternateViews.Add(plainTextView);
+                msg.AlternateViews.Add(bodyView);
 
 
                 using SmtpClient smtp = new SmtpClient(inSMTPServer, inPort);
